@@ -667,11 +667,11 @@ class MainForm : Form
         if (Directory.Exists(oldDir) && !Directory.Exists(newDir) && !string.Equals(oldDir, newDir, StringComparison.OrdinalIgnoreCase))
         {
             Directory.Move(oldDir, newDir);
-            // Only paths inside the old folder are rewritten; matching on the trailing backslash
+            // Only paths inside the old folder are rewritten; matching on the trailing separator
             // keeps a sibling folder whose name merely starts with the old name from matching. For
             // example, oldDir\0.cur becomes newDir\0.cur.
             for (int i = 0; i < 17; i++)
-                if (!string.IsNullOrEmpty(t.Paths[i]) && t.Paths[i].StartsWith(oldDir + "\\", StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(t.Paths[i]) && t.Paths[i].StartsWith(oldDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     t.Paths[i] = newDir + t.Paths[i].Substring(oldDir.Length);
         }
         // The old entry is removed before saving under the new name, so the theme is not listed
