@@ -273,4 +273,23 @@ public class JobTests : IDisposable
         Store.ApplyDefault();
         Store.Remove("busy");
     }
+
+    [Fact]
+    public void Job12_TheMoreMenuGoesBackToWindowsDefaultPointers()
+    {
+        Store.Apply(Saved("こいし"));
+        Open();
+        var r = (RectangleF)Get(Side, "moreR");
+        var click = new MouseEventArgs(MouseButtons.Left, 1, (int)r.X + 5, (int)r.Y + 5, 0);
+        Call(Side, "OnMouseDown", click);
+        Call(Side, "OnMouseUp", click);
+        // Mono keeps every ToolStrip in ToolStripManager.toolstrips; the menu just shown is among them.
+        var strips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        strips.Select(w => w.Target).OfType<ContextMenuStrip>().Where(m => m.Visible).SelectMany(m => m.Items.Cast<ToolStripItem>())
+            .Last(i => i.Text == "Windows 標準のカーソルに戻す").PerformClick();
+        bool sys;
+        Assert.Equal("", Store.ActiveName(out sys));
+        Assert.All(Store.CurrentPaths(), p => Assert.Equal("", p));
+        Assert.Equal("", Get(Side, "activeName"));
+    }
 }
