@@ -27,7 +27,8 @@ public class JobTests : IDisposable
 
     MainForm form;
     readonly List<string> said = new List<string>();
-    public void Dispose() { if (form != null) form.Dispose(); }
+    static readonly string Temp = Path.Combine(Path.GetTempPath(), "CursorManager.Tests");
+    public void Dispose() { if (form != null) form.Dispose(); try { Directory.Delete(Temp, true); } catch { } }
 
     static object Get(object o, string field) { return o.GetType().GetField(field, Any).GetValue(o); }
     static object Call(object o, string method, params object[] args) { return o.GetType().GetMethod(method, Any).Invoke(o, args); }
@@ -77,7 +78,7 @@ public class JobTests : IDisposable
 
     static string Folder(string name, params string[] files)
     {
-        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), name);
+        string dir = Path.Combine(Temp, Guid.NewGuid().ToString("N"), name);
         Directory.CreateDirectory(dir);
         foreach (string f in files) System.IO.File.Copy(f.EndsWith(".ani") ? Ani : Cur, Path.Combine(dir, f));
         return dir;
@@ -133,7 +134,7 @@ public class JobTests : IDisposable
     [Fact]
     public void Job04_PickingAFileRefusesANonPointerThenCopiesAWindowsTheme()
     {
-        string bad = Path.Combine(Path.GetTempPath(), "note.cur");
+        string bad = Path.Combine(Folder("bad"), "note.cur");
         System.IO.File.WriteAllText(bad, "not a pointer");
         Open();
         Select(Win, true);
@@ -193,7 +194,7 @@ public class JobTests : IDisposable
     [Fact]
     public void Job07_ImportFromAZipTakesItsFolderNameAndCleansUp()
     {
-        string zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+        string zip = Path.Combine(Temp, "zipped.zip");
         ZipFile.CreateFromDirectory(Path.GetDirectoryName(Folder("zipped", "Arrow.cur")), zip);
         Open();
         Answer(Reply(DialogResult.OK));

@@ -61,6 +61,7 @@ public class StoreTests
         Assert.False(File.Exists(first));
         Store.TryDelete(src);
         Assert.True(File.Exists(src));
+        File.Delete(src);
     }
 }
 
