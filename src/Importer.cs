@@ -30,9 +30,13 @@ static class Importer
         List<string> dirs = new List<string> { folder };
         dirs.AddRange(Directory.GetDirectories(folder, "*", SearchOption.AllDirectories)
             .OrderBy(d => d, StringComparer.Ordinal));
-        return dirs.Where(d => Directory.GetFiles(d).Any(f =>
-            Path.GetExtension(f).Equals(".ani", StringComparison.OrdinalIgnoreCase) ||
-            Path.GetExtension(f).Equals(".cur", StringComparison.OrdinalIgnoreCase))).ToList();
+        return dirs.Where(d => Directory.GetFiles(d).Any(IsCursor)).ToList();
+    }
+
+    static bool IsCursor(string f)
+    {
+        string ext = Path.GetExtension(f);
+        return ext.Equals(".ani", StringComparison.OrdinalIgnoreCase) || ext.Equals(".cur", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -53,8 +57,7 @@ static class Importer
         unused = new List<string>();
         // Exact key names go first so that, for example, Arrow.ani wins over Normal.ani.
         var files = Directory.GetFiles(folder)
-            .Where(f => Path.GetExtension(f).Equals(".ani", StringComparison.OrdinalIgnoreCase) ||
-                        Path.GetExtension(f).Equals(".cur", StringComparison.OrdinalIgnoreCase))
+            .Where(IsCursor)
             .Select(f => new { Src = f, Name = Path.GetFileNameWithoutExtension(f) })
             .Select(f => new { f.Src, f.Name, Key = Array.FindIndex(Roles.Keys,
                 k => k.Equals(f.Name, StringComparison.OrdinalIgnoreCase)) })
