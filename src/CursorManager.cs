@@ -294,8 +294,8 @@ class MainForm : Form
     }
 
     /// <summary>
-    /// Loads the full animation for a path once; a null result is cached too, so a file that failed
-    /// to load is not read again.
+    /// Loads the full animation for a path once until the next Reload; a null result is cached too,
+    /// so a file that failed to load is not read again.
     /// </summary>
     CursorAnim LoadAnim(string path)
     {
@@ -348,6 +348,10 @@ class MainForm : Form
         // Replaces the list from storage, so Theme objects held before this call belong to the old
         // list.
         themes = Store.LoadThemes();
+        // A saved file may now stand under a path that an earlier, deleted file had, so images read
+        // before are dropped and read again.
+        animCache.Clear();
+        thumbCache.Clear();
         // Selection falls back in order: same name and kind, then same name of any kind, then the
         // first theme; an empty list leaves -1. Reload(null, false) after a delete therefore
         // selects the first theme.
@@ -582,8 +586,9 @@ class MainForm : Form
             else
             {
                 // In bulk import each folder name becomes a theme name; UniqueName below keeps
-                // them from overwriting existing themes without asking.
-                List<string> names = folders.Select(f => Path.GetFileName(f.TrimEnd('\\'))).ToList();
+                // them from overwriting existing themes without asking. The ZIP's extracted folder
+                // takes the ZIP's name, as a single theme does above.
+                List<string> names = folders.Select(f => f == extracted ? Path.GetFileNameWithoutExtension(path) : Path.GetFileName(f.TrimEnd('\\'))).ToList();
                 // Shows up to 6 names followed by " など"; for example, 9 folders list the first 6.
                 string preview = string.Join("、", names.Take(6)) + (names.Count > 6 ? " など" : "");
                 if (MessageBox.Show(this, names.Count + " 個のテーマが見つかりました。\n" + preview + "\n\nまとめて追加しますか？",

@@ -162,6 +162,14 @@ public class JobTests : IDisposable
         Assert.Equal("", Saved("reset").Paths[1]);
         Assert.False(System.IO.File.Exists(t.Paths[1]));
         Assert.Equal("", Content.Theme.Paths[1]);
+
+        // Another file of the same name takes the freed path; the view shows the new one.
+        string other = Path.Combine(Folder("other"), Path.GetFileName(Cur));
+        System.IO.File.Copy(Ani, other);
+        Answer(File(other));
+        Call(form, "PickFor", 1);
+        Assert.Equal(t.Paths[1], Saved("reset").Paths[1]);
+        Assert.Equal(4, ((CursorAnim[])Get(Content, "anims"))[1].Frames.Count);
         Store.Remove("reset");
     }
 
@@ -202,7 +210,17 @@ public class JobTests : IDisposable
         Theme t = Saved("zipped");
         Assert.StartsWith(Store.ThemeDir("zipped"), t.Paths[0]);
         Assert.True(System.IO.File.Exists(t.Paths[0]));
-        Store.Remove("zipped");
+
+        // Pointers at the top of a ZIP and in a folder of it: the top ones take the ZIP's name.
+        string top = Folder("top", "Arrow.cur");
+        Directory.CreateDirectory(Path.Combine(top, "sub"));
+        System.IO.File.Copy(Cur, Path.Combine(top, "sub", "Hand.cur"));
+        ZipFile.CreateFromDirectory(top, Path.Combine(Temp, "bulk.zip"));
+        Answer(Reply(DialogResult.Yes));
+        Call(form, "ImportFrom", Path.Combine(Temp, "bulk.zip"));
+        Assert.NotEmpty(Saved("bulk").Paths[0]);
+        Assert.NotEmpty(Saved("sub").Paths[14]);
+        foreach (string n in new[] { "zipped", "bulk", "sub" }) Store.Remove(n);
     }
 
     [Fact]
