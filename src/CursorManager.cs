@@ -378,9 +378,9 @@ class MainForm : Form
     /// </summary>
     void RefreshActive()
     {
-        bool ignored;
-        string name = Store.ActiveName(out ignored);
-        side.SetActive(name, ignored);
+        bool sys;
+        string name = Store.ActiveName(out sys);
+        side.SetActive(name, sys);
         content.SetTheme(Selected, IsActive(Selected), false);
     }
 
