@@ -95,7 +95,7 @@ class ContentView : Control
     {
         // True when switching to a different theme, or to or from none. Reloading the same theme
         // (same Name and IsSystem) therefore keeps the scroll position and skips the fade.
-        bool theme = Theme == null || t == null || Theme.Name != t.Name || Theme.IsSystem != t.IsSystem;
+        bool changed = Theme == null || t == null || Theme.Name != t.Name || Theme.IsSystem != t.IsSystem;
         Theme = t; IsActive = active;
         for (int i = 0; i < 17; i++)
         {
@@ -105,7 +105,7 @@ class ContentView : Control
             // animation just gets the current tick.
             nextTick[i] = Environment.TickCount + (anims[i] != null ? anims[i].Delays[0] : 0);
         }
-        if (theme && animate) { fade = 0f; scroll = scrollT = 0f; }
+        if (changed && animate) { fade = 0f; scroll = scrollT = 0f; }
         // Layout is redone because the apply button's width depends on IsActive through its label.
         DoLayout();
         Invalidate();
@@ -321,15 +321,13 @@ class ContentView : Control
             // Scrolling in motion keeps the scrollbar shown for at least 600 ms more.
             scroll = sv; ef = true; barUntil = Math.Max(barUntil, Environment.TickCount + 600);
         }
-        float ba = barA;
         // The bar target is 1 only before the deadline and only when the content is taller than
         // the control.
         int bt = (Environment.TickCount < barUntil && contentH > Height) ? 1 : 0;
-        sv = UI.Ease(ba, bt, dt, 10f);
+        sv = UI.Ease(barA, bt, dt, 10f);
         if (sv != barA) { barA = sv; Invalidate(new Rectangle(Width - UI.P(16f), 0, UI.P(16f), Height)); busy = true; }
-        float ta = toastA;
         int tt = (toast != null && Environment.TickCount < toastUntil) ? 1 : 0;
-        sv = UI.Ease(ta, tt, dt, 14f);
+        sv = UI.Ease(toastA, tt, dt, 14f);
         // Only the bottom 110-unit strip is repainted, which is where PaintOverlays draws the
         // toast.
         if (sv != toastA) { toastA = sv; Invalidate(new Rectangle(0, Height - UI.P(110f), Width, UI.P(110f))); busy = true; }
@@ -462,20 +460,20 @@ class ContentView : Control
             if (ring[i] > 0.01f) UI.StrokeRound(g, RectangleF.Inflate(t, UI.Pf(1.5f), UI.Pf(1.5f)), UI.Pf(15.5f), UI.Alpha(UI.Accent, ring[i]), UI.Pf(2.5f));
             // The preview is a square as wide as the tile minus 10 on each side; the label uses
             // the space below it.
-            RectangleF pv2 = new RectangleF(t.X + UI.Pf(10f), t.Y + UI.Pf(10f), t.Width - UI.Pf(20f), t.Width - UI.Pf(20f));
-            UI.PreviewBg(g, pv2, UI.Pf(10f));
+            RectangleF preview = new RectangleF(t.X + UI.Pf(10f), t.Y + UI.Pf(10f), t.Width - UI.Pf(20f), t.Width - UI.Pf(20f));
+            UI.PreviewBg(g, preview, UI.Pf(10f));
             Bitmap f = Frame(i);
-            if (f != null) UI.DrawCursorImage(g, f, RectangleF.Inflate(pv2, -UI.Pf(8f), -UI.Pf(8f)));
+            if (f != null) UI.DrawCursorImage(g, f, RectangleF.Inflate(preview, -UI.Pf(8f), -UI.Pf(8f)));
             else
             {
                 using (Pen pen = new Pen(UI.Ink3, UI.Pf(1.2f)) { DashStyle = DashStyle.Dash })
-                using (GraphicsPath p = UI.Round(RectangleF.Inflate(pv2, -UI.Pf(10f), -UI.Pf(10f)), UI.Pf(8f))) g.DrawPath(pen, p);
-                UI.Text(g, "標準", UI.F(9f, false), UI.Ink3, pv2, StringAlignment.Center, StringAlignment.Center);
+                using (GraphicsPath p = UI.Round(RectangleF.Inflate(preview, -UI.Pf(10f), -UI.Pf(10f)), UI.Pf(8f))) g.DrawPath(pen, p);
+                UI.Text(g, "標準", UI.F(9f, false), UI.Ink3, preview, StringAlignment.Center, StringAlignment.Center);
             }
             // The selected tile's label is bold in the accent color; unset pointers get a dimmer
             // ink.
             UI.Text(g, Roles.Labels[i], UI.F(9f, Sel == i), Sel == i ? UI.Accent : (f != null ? UI.Ink : UI.Ink2),
-                new RectangleF(t.X + UI.Pf(6f), pv2.Bottom + UI.Pf(2f), t.Width - UI.Pf(12f), t.Bottom - pv2.Bottom - UI.Pf(4f)), StringAlignment.Center, StringAlignment.Center);
+                new RectangleF(t.X + UI.Pf(6f), preview.Bottom + UI.Pf(2f), t.Width - UI.Pf(12f), t.Bottom - preview.Bottom - UI.Pf(4f)), StringAlignment.Center, StringAlignment.Center);
         }
         // The transform is restored here, so the fade wash, scrollbar and overlays cover the fixed
         // client area. The wash is fully opaque at fade 0 and gone at 1.
