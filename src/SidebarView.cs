@@ -123,7 +123,7 @@ class SidebarView : Control {
         // returns false only when every animation has settled.
         float ns = UI.Ease(scroll, scrollT, dt, 18f);
         if (ns != scroll) { scroll = ns; dirty = true; }
-        var tr = Selected >= 0 ? ItemRect(Selected) : (RectangleF?)null;
+        var tr = Selected >= 0 ? ItemRect(Selected) : null;
         if (tr.HasValue) {
             // Row Y values are never negative, so -1 works as a "not placed yet" mark.
             if (hlY < 0f) { hlY = tr.Value.Y; dirty = true; }               // 最初の1コマは飛ばさず置く
@@ -251,7 +251,7 @@ class SidebarView : Control {
         // Inside this block, drawing uses content coordinates, offset by ListTop minus scroll and
         // clipped to the list area.
         var st = g.Save(); g.SetClip(clip); g.TranslateTransform(0, ListTop - scroll);
-        var itemR = Selected >= 0 ? ItemRect(Selected) : (RectangleF?)null;
+        var itemR = Selected >= 0 ? ItemRect(Selected) : null;
         if (itemR.HasValue && hlY >= 0f) {
             var hl = new RectangleF(itemR.Value.X, hlY, itemR.Value.Width, itemR.Value.Height);
             UI.DrawShadow(g, hl, UI.P(10f), UI.P(6f), 40, UI.Pf(2f), 1f);    // 浮いた面の影
@@ -274,17 +274,17 @@ class SidebarView : Control {
             // The selected row gets no hover tint, because the highlight already covers it.
             if (h > 0.01f && r.Index != Selected) UI.FillRound(g, rr, UI.Pf(10), Color.FromArgb((int)(14 * h), 0, 0, 0));
             // カーソルのサムネイル
-            var th1 = new RectangleF(rr.X + UI.Pf(8), rr.Y + UI.Pf(7), UI.Pf(34), UI.Pf(34));
-            UI.FillRound(g, th1, UI.Pf(8), UI.Mix(Color.White, Color.FromArgb(70, 255, 255, 255), sel));
-            var th1g = th1; th1g.Inflate(-UI.Pf(3), -UI.Pf(3));
+            var thumbR = new RectangleF(rr.X + UI.Pf(8), rr.Y + UI.Pf(7), UI.Pf(34), UI.Pf(34));
+            UI.FillRound(g, thumbR, UI.Pf(8), UI.Mix(Color.White, Color.FromArgb(70, 255, 255, 255), sel));
+            var imageR = thumbR; imageR.Inflate(-UI.Pf(3), -UI.Pf(3));
             // When Thumb is null or returns null, the system arrow cursor is drawn instead, and
             // any exception from that drawing is ignored.
             var bmp = Thumb != null ? Thumb(th.Paths[0]) : null;
-            if (bmp != null) UI.DrawCursorImage(g, bmp, th1g);
-            else { try { Cursors.Arrow.DrawStretched(g, Rectangle.Round(th1g)); } catch { } }
+            if (bmp != null) UI.DrawCursorImage(g, bmp, imageR);
+            else { try { Cursors.Arrow.DrawStretched(g, Rectangle.Round(imageR)); } catch { } }
             // 名前 + 使用中バッジ
             bool inUse = th.Name == activeName && th.IsSystem == activeSys;
-            float nx = th1.Right + UI.Pf(10);
+            float nx = thumbR.Right + UI.Pf(10);
             // The name's text box is shortened by the badge width, so a long name stops before the
             // pill.
             float bw = inUse ? UI.Pf(48f) : 0f;
